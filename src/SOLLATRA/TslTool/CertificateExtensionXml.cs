@@ -41,6 +41,12 @@ namespace SOLLATRA.TslTool
         public IntPtr rgRDN;
     }
 
+    internal struct CERT_RDN
+    {
+        public uint cRDNAttr;
+        public IntPtr rgRDNAttr;
+    }
+
     internal struct CERT_RDN_ATTR
     {
         [MarshalAs(UnmanagedType.LPStr)] public string pszObjId;

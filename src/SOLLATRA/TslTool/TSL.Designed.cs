@@ -10,6 +10,199 @@ using System.Xml;
 namespace SOLLATRA.TslTool
 {
     /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.4084.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="", IsNullable=false)]
+    public partial class АккредитованныеУдостоверяющиеЦентры {
+        
+        private string версияField;
+        
+        private System.DateTime датаField;
+        
+        private АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентр[] удостоверяющийЦентрField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(DataType="integer")]
+        public string Версия {
+            get {
+                return this.версияField;
+            }
+            set {
+                this.версияField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public System.DateTime Дата {
+            get {
+                return this.датаField;
+            }
+            set {
+                this.датаField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute("УдостоверяющийЦентр")]
+        public АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентр[] УдостоверяющийЦентр {
+            get {
+                return this.удостоверяющийЦентрField;
+            }
+            set {
+                this.удостоверяющийЦентрField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.4084.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public partial class АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентр {
+        
+        private string названиеField;
+        
+        private АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентрПрограммноАппаратныйКомплекс[] программноАппаратныеКомплексыField;
+        
+        private СтатусАккредитацииТип статусАккредитацииField;
+        
+        /// <remarks/>
+        public string Название {
+            get {
+                return this.названиеField;
+            }
+            set {
+                this.названиеField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlArrayItemAttribute("ПрограммноАппаратныйКомплекс", IsNullable=false)]
+        public АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентрПрограммноАппаратныйКомплекс[] ПрограммноАппаратныеКомплексы {
+            get {
+                return this.программноАппаратныеКомплексыField;
+            }
+            set {
+                this.программноАппаратныеКомплексыField = value;
+            }
+        }
+        
+        /// <remarks/>
+        public СтатусАккредитацииТип СтатусАккредитации {
+            get {
+                return this.статусАккредитацииField;
+            }
+            set {
+                this.статусАккредитацииField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.4084.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public partial class АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентрПрограммноАппаратныйКомплекс {
+        
+        private АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентрПрограммноАппаратныйКомплексКлюч[] ключиУполномоченныхЛицField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlArrayItemAttribute("Ключ", IsNullable=false)]
+        public АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентрПрограммноАппаратныйКомплексКлюч[] КлючиУполномоченныхЛиц {
+            get {
+                return this.ключиУполномоченныхЛицField;
+            }
+            set {
+                this.ключиУполномоченныхЛицField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.4084.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public partial class АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентрПрограммноАппаратныйКомплексКлюч {
+        
+        private string[] адресаСписковОтзываField;
+        
+        private АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентрПрограммноАппаратныйКомплексКлючДанныеСертификата[] сертификатыField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlArrayItemAttribute("Адрес", IsNullable=false)]
+        public string[] АдресаСписковОтзыва {
+            get {
+                return this.адресаСписковОтзываField;
+            }
+            set {
+                this.адресаСписковОтзываField = value;
+            }
+        }
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlArrayItemAttribute("ДанныеСертификата", IsNullable=false)]
+        public АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентрПрограммноАппаратныйКомплексКлючДанныеСертификата[] Сертификаты {
+            get {
+                return this.сертификатыField;
+            }
+            set {
+                this.сертификатыField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.4084.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public partial class АккредитованныеУдостоверяющиеЦентрыУдостоверяющийЦентрПрограммноАппаратныйКомплексКлючДанныеСертификата {
+        
+        private byte[] данныеField;
+        
+        /// <remarks/>
+        [System.Xml.Serialization.XmlElementAttribute(DataType="base64Binary")]
+        public byte[] Данные {
+            get {
+                return this.данныеField;
+            }
+            set {
+                this.данныеField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.4084.0")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public partial class СтатусАккредитацииТип {
+        
+        private СтатусАккредитацииТипСтатус статусField;
+        
+        /// <remarks/>
+        public СтатусАккредитацииТипСтатус Статус {
+            get {
+                return this.статусField;
+            }
+            set {
+                this.статусField = value;
+            }
+        }
+    }
+    
+    /// <remarks/>
     [System.SerializableAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.4084.0")]
     [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]

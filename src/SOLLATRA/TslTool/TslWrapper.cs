@@ -1193,6 +1193,7 @@ namespace SOLLATRA.TslTool
 				throw new InvalidOperationException("Не удалось загрузить объект по адресу [" + url + "]");
 			}
 
+			using (response)
 			using (var fileStream = File.Create(fileName))
 			{
 				var buffer = new byte[1024];
