@@ -112,7 +112,7 @@ namespace SOLLATRA.TslTool
 							throw new ArgumentException("Файл [" + settings.Data + "] не существует.");
 						}
 
-						using (var reader = XmlReader.Create(new FileStream(settings.Data, FileMode.Open)))
+						using (var reader = XmlReader.Create(new FileStream(settings.Data, FileMode.Open, FileAccess.Read)))
 						{
 							xmlFile = XDocument.Load(reader);
 						}
