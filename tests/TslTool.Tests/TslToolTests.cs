@@ -16,7 +16,7 @@ namespace SOLLATRA.TslTool.Tests
     public class TslToolTests
     {
         private const string Url = "http://127.0.0.1:18180";
-        private static readonly string Root = "/tmp/TslToolTests";
+        private const string Root = "/tmp/TslToolTests";
         private static readonly string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
         private static readonly string Certs = Path.Combine(Root, "xdg", ".mono", "certs");
         private static readonly string CrlStore = Path.Combine(Root, "crl");
