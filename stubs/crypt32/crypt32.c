@@ -157,15 +157,13 @@ CRL_CONTEXT *CertDuplicateCRLContext(CRL_CONTEXT *context)
     return context;
 }
 
-static const char *store_folder(void)
+static void store_folder(char *folder, size_t size)
 {
-    static char folder[4096];
     const char *env = getenv("CRYPT32_STORE");
     if (env != NULL && *env)
-        snprintf(folder, sizeof folder, "%s", env);
+        snprintf(folder, size, "%s", env);
     else
-        snprintf(folder, sizeof folder, "%s/.crypt32/crl", getenv("HOME") ? getenv("HOME") : ".");
-    return folder;
+        snprintf(folder, size, "%s/.crypt32/crl", getenv("HOME") ? getenv("HOME") : ".");
 }
 
 static void make_folders(char *path)
@@ -184,7 +182,7 @@ static void make_folders(char *path)
 BOOL CertAddCRLContextToStore(void *store, CRL_CONTEXT *context, uint32_t disposition, CRL_CONTEXT **storeContext)
 {
     char folder[4096], path[4200];
-    snprintf(folder, sizeof folder, "%s", store_folder());
+    store_folder(folder, sizeof folder);
     make_folders(folder);
 
     const uint8_t *p = context->pCrlInfo->Issuer.pbData;
@@ -214,7 +212,8 @@ static int by_name(const void *a, const void *b)
 CRL_CONTEXT *CertEnumCRLsInStore(void *store, CRL_CONTEXT *previous)
 {
     const char *after = previous ? strrchr(((Crl *)previous)->path, '/') + 1 : "";
-    const char *folder = store_folder();
+    char folder[4096];
+    store_folder(folder, sizeof folder);
     CRL_CONTEXT *next = NULL;
     char **names = NULL;
     size_t count = 0;
