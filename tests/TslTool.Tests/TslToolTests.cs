@@ -192,7 +192,7 @@ namespace SOLLATRA.TslTool.Tests
                     "\n-----END CERTIFICATE-----\n");
                 Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user " + Path.Combine(Root, "root.pem")) { UseShellExecute = false }).WaitForExit();
 
-                var ocsp = CrlFolder("old.crl");
+                var ocsp = CrlFolder("old.crl", "ca1.crl");
                 var incoming = CrlFolder("ca1.crl", "ca2.crl", "expired.crl", "unknown.crl", "impostor.crl");
                 Assert.Equal(0, Run("--ocspfolder", ocsp, "--incrlfolder", incoming));
 

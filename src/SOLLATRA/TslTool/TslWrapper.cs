@@ -799,6 +799,7 @@ namespace SOLLATRA.TslTool
 			LogMessage($"Начало копирования CRL: {crlFileList.Length} файлов", EventLevel.Info);
 
 			var copied = 0;
+			var copiedFiles = new List<string>();
 			foreach (var srcFile in crlFileList)
 			{
 				var fn = Path.GetFileName(srcFile);
@@ -830,6 +831,7 @@ namespace SOLLATRA.TslTool
 					}
 
 					copied++;
+					copiedFiles.Add(dstFile);
 				}
 				catch (Exception ex)
 				{
@@ -847,7 +849,7 @@ namespace SOLLATRA.TslTool
 
 			// Удаление старых файлов crl из папки OCSP Directory
 
-			foreach (var del in oldCrlFiles)
+			foreach (var del in oldCrlFiles.Except(copiedFiles, StringComparer.OrdinalIgnoreCase))
 			{
 				LogMessage($"CRL {del} удаляется", EventLevel.Info);
 				File.Delete(del);
