@@ -257,14 +257,21 @@ CRL_CONTEXT *CertEnumCRLsInStore(void *store, CRL_CONTEXT *previous)
     return next;
 }
 
+/* Deletes the CRL's file from the store folder; frees the context, even on failure, as crypt32 does. */
 BOOL CertDeleteCRLFromStore(CRL_CONTEXT *context)
 {
     Crl *crl = (Crl *)context;
-    if (crl == NULL || crl->path == NULL) {
+    BOOL deleted = crl != NULL && crl->path != NULL && unlink(crl->path) == 0;
+    if (crl != NULL && crl->path == NULL)
         errno = EINVAL;
-        return 0;
-    }
-    return unlink(crl->path) == 0;
+    CertFreeCRLContext(context);
+    return deleted;
+}
+
+/* Mono's certificate handle is no context of this library: there is no count to raise. */
+void *CertDuplicateCertificateContext(void *certContext)
+{
+    return certContext;
 }
 
 BOOL CertDeleteCertificateFromStore(void *certContext)

@@ -27,6 +27,9 @@ namespace SOLLATRA.TslTool
         internal static extern bool CertDeleteCRLFromStore(SafeCrlContextHandle pCrlContext);
 
         [DllImport("crypt32.dll", SetLastError = true)]
+        internal static extern IntPtr CertDuplicateCertificateContext(IntPtr pCertContext);
+
+        [DllImport("crypt32.dll", SetLastError = true)]
         internal static extern bool CertDeleteCertificateFromStore(IntPtr pCertContext);
 
         [DllImport("crypt32.dll", SetLastError = true)]

@@ -241,7 +241,7 @@ namespace SOLLATRA.TslTool
 
 				foreach (var itemcert in outdatedCerts)
 				{
-					if (!NativeCryptography.CertDeleteCertificateFromStore(itemcert.Handle))
+					if (!NativeCryptography.CertDeleteCertificateFromStore(NativeCryptography.CertDuplicateCertificateContext(itemcert.Handle)))
 						LogMessage("Не удалось удалить сертификат из хранилища", EventLevel.Error);
 				}
 				storeInstance.Close();
@@ -375,6 +375,7 @@ namespace SOLLATRA.TslTool
 							{
 								LogMessage("Не удалось удалить CRL из хранилища", EventLevel.Error);
 							}
+							delcrlContext.SetHandleAsInvalid();
 						}
 					}
 
