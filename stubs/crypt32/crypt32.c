@@ -262,8 +262,6 @@ BOOL CertDeleteCRLFromStore(CRL_CONTEXT *context)
 {
     Crl *crl = (Crl *)context;
     BOOL deleted = crl != NULL && crl->path != NULL && unlink(crl->path) == 0;
-    if (crl != NULL && crl->path == NULL)
-        errno = EINVAL;
     CertFreeCRLContext(context);
     return deleted;
 }
