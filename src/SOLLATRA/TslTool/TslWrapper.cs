@@ -33,8 +33,8 @@ namespace SOLLATRA.TslTool
 		private const string logFileParamName = "LogFile";
 		private const string forceCrlForCA = "ForceCrlForCA";
 		private const string addTimeToFilenameParamName = "AddTimeToFilename";
-		private const uint crlStoreAddReplaceExisting = 3;
-		private const uint certEncodingType = 0x00100001;
+		private const uint crlStoreAddReplaceExisting = (uint)CrlAddDisposition.CERT_STORE_ADD_REPLACE_EXISTING;
+		private const uint certEncodingType = (uint)CertEncoding.ANY;
 		private const uint x509UnicodeName = 20;
 		private XDocument xmlFile;
 		private readonly WrapperSettings settings;
