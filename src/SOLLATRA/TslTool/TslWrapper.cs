@@ -335,17 +335,17 @@ namespace SOLLATRA.TslTool
 					pCrlContext = NativeCryptography.CertEnumCRLsInStore(storeInstance.StoreHandle, pCrlContext);
 					while (pCrlContext != IntPtr.Zero)
 					{
-						using (var safeCert = new SafeCrlContextHandle(pCrlContext, false))
+						using (var safeCrl = new SafeCrlContextHandle(pCrlContext, false))
 						{
 							try
 							{
 								CRLsTotalInStore++;
-								var pcc = Marshal.PtrToStructure<CRL_CONTEXT>(safeCert.DangerousGetHandle());
+								var pcc = Marshal.PtrToStructure<CRL_CONTEXT>(safeCrl.DangerousGetHandle());
 								var pci = Marshal.PtrToStructure<CRL_INFO>(pcc.pCrlInfo);
 								var date = DateTime.FromFileTimeUtc(pci.NextUpdate);
 								if (date < DateTime.UtcNow)
 								{
-									var dupContext = NativeCryptography.CertDuplicateCRLContext(safeCert);
+									var dupContext = NativeCryptography.CertDuplicateCRLContext(safeCrl);
 									deleteList.Add(dupContext);
 								}
 
@@ -637,7 +637,7 @@ namespace SOLLATRA.TslTool
 				throw new ArgumentException("Не задан URL-адрес загрузки сертификата головного УЦ. Параметр кофигурации: [RootCaUrl]");
 			}
 			var rootUrlArray = caUrlString.Split(';');
-			int ws = 1;
+			int rootIndex = 1;
 			foreach (var caUrl in rootUrlArray)
 			{
 				if (!Uri.IsWellFormedUriString(caUrl, UriKind.Absolute))
@@ -646,8 +646,8 @@ namespace SOLLATRA.TslTool
 				}
 
 				// Загрузка
-				var rootCertFileName = Path.Combine(tempFolder, string.Format("RootCa_{0}.cer", ws));
-				ws++;
+				var rootCertFileName = Path.Combine(tempFolder, string.Format("RootCa_{0}.cer", rootIndex));
+				rootIndex++;
 				DownloadFile(caUrl, rootCertFileName);
 
 				// Установка
@@ -1014,9 +1014,9 @@ namespace SOLLATRA.TslTool
 			for (int i = 0; i < cExt; i++)
 			{
 				var ext = (CERT_EXTENSION)Marshal.PtrToStructure(new IntPtr(pExts.ToInt64() + i * Marshal.SizeOf(typeof(CERT_EXTENSION))), typeof(CERT_EXTENSION));
-				var cnb1 = new CryptoApiBlob(ext.Value);
-				var id = new X509Extension(ext.pszObjId, cnb1.pbData, ext.fCritical == 0 ? false : true);
-				rv.Add(id);
+				var extensionValue = new CryptoApiBlob(ext.Value);
+				var extension = new X509Extension(ext.pszObjId, extensionValue.pbData, ext.fCritical == 0 ? false : true);
+				rv.Add(extension);
 			}
 
 			return rv;
