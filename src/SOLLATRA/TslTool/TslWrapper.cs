@@ -294,7 +294,6 @@ namespace SOLLATRA.TslTool
 								var date = DateTime.FromFileTimeUtc(pci.NextUpdate);
 								if (date < DateTime.UtcNow)
 								{
-									NativeCryptography.CertDuplicateCRLContext(crl);
 									delete = true;
 									fileCount++;
 								}
