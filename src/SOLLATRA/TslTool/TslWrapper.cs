@@ -92,7 +92,7 @@ namespace SOLLATRA.TslTool
 		public void LoadTSL()
 		{
 			LogMessage(DateTime.Now.ToString("s"), EventLevel.Info);
-			if (settings.SkipTslLoad == true)
+			if (settings.SkipTslLoad)
 			{
 				LogMessage("Пропуск загрузки TSL, т.к. будет произведена установка CRL из папки", EventLevel.Info);
 			}
@@ -236,7 +236,7 @@ namespace SOLLATRA.TslTool
 
 				if (!settings.DisableConsoleOutput)
 				{
-					Console.WriteLine($"Просмотрено {storeInstance.Certificates.Count} сертификатов. Требуется удалить: {outdatedCerts.Count}", EventLevel.Info);
+					Console.WriteLine($"Просмотрено {storeInstance.Certificates.Count} сертификатов. Требуется удалить: {outdatedCerts.Count}");
 				}
 
 				foreach (var itemcert in outdatedCerts)
@@ -1014,7 +1014,7 @@ namespace SOLLATRA.TslTool
 			{
 				var ext = (CERT_EXTENSION)Marshal.PtrToStructure(new IntPtr(pExts.ToInt64() + i * Marshal.SizeOf(typeof(CERT_EXTENSION))), typeof(CERT_EXTENSION));
 				var extensionValue = new CryptoApiBlob(ext.Value);
-				var extension = new X509Extension(ext.pszObjId, extensionValue.pbData, ext.fCritical == 0 ? false : true);
+				var extension = new X509Extension(ext.pszObjId, extensionValue.pbData, ext.fCritical != 0);
 				rv.Add(extension);
 			}
 
@@ -1050,7 +1050,7 @@ namespace SOLLATRA.TslTool
 					Marshal.PtrToStructure(handle.DangerousGetHandle(), typeof(CERT_NAME_INFO));
 
 				IntPtr pRdn = cert_info.rgRDN;
-				for (int j = 0; j < (long)cert_info.cRDN; j++)
+				for (int j = 0; j < cert_info.cRDN; j++)
 				{
 					var rdn = (CERT_RDN)Marshal.PtrToStructure(pRdn, typeof(CERT_RDN));
 					var rdnInner = (CERT_RDN_ATTR)Marshal.PtrToStructure(rdn.rgRDNAttr, typeof(CERT_RDN_ATTR));
@@ -1086,10 +1086,10 @@ namespace SOLLATRA.TslTool
 			LogMessage($"В TSL найдено [{caCount}] Удостоверяющих Центра", EventLevel.Info);
 			if (!settings.DisableConsoleOutput)
 			{
-				Console.WriteLine($"TSL версии {ac.Версия} от {ac.Дата} загружен.", EventLevel.Info);
-				Console.WriteLine($"В TSL найдено [{caCount}] Удостоверяющих Центра", EventLevel.Info);
+				Console.WriteLine($"TSL версии {ac.Версия} от {ac.Дата} загружен.");
+				Console.WriteLine($"В TSL найдено [{caCount}] Удостоверяющих Центра");
 				var aCaCount = ac.УдостоверяющийЦентр.Where(x => x.СтатусАккредитации?.Статус == СтатусАккредитацииТипСтатус.Действует).Count();
-				Console.WriteLine($"Из них аккредитацию имеют [{aCaCount}] Удостоверяющих Центра", EventLevel.Info);
+				Console.WriteLine($"Из них аккредитацию имеют [{aCaCount}] Удостоверяющих Центра");
 			}
 
 			int i = 0;
